@@ -201,7 +201,7 @@ public sealed class StudioManager : IDisposable
         // The cursor is stored only after verification succeeds, so a rejected envelope never
         // moves the sequence forward.
         StoreJson(CursorPath(trust), new CatalogCursor(verified.Catalog.Sequence, verified.PayloadSha256));
-        return verified with { Origin = local ? CatalogOrigin.LocalSigned : CatalogOrigin.OnlineSigned };
+        return verified with { Origin = local ? CatalogOrigin.SignedLocal : CatalogOrigin.SignedOnline };
     }
 
     public async Task<ManagerSnapshot> RefreshAsync(CancellationToken ct = default)
@@ -402,10 +402,10 @@ public sealed class StudioManager : IDisposable
                 reasonEn += " Catalog/SHA256 integrity does not establish Windows Authenticode signing.";
             }
             items.Add(new(product, local, release,
-                Installable: offered && !managed && product.Id != "studio",
-                Updatable: offered && managed && newer && product.Id != "studio",
-                CanUninstall: local is not null || product.WebOnly,
-                Repairable: managed && product.Id != "studio", StatusReason: reason, StatusReasonEn: reasonEn));
+                CanInstall: offered && !managed && product.Id != "studio",
+                CanUpdate: offered && managed && newer && product.Id != "studio",
+                CanOpen: local is not null || product.WebOnly,
+                CanUninstall: managed && product.Id != "studio", MessageEs: reason, MessageEn: reasonEn));
         }
         return new(items, trustState, remote is null ? "Catálogo local / Included catalog" : "pelbetor.example · RSA-PSS",
             DateTimeOffset.UtcNow, messageEs, messageEn);

@@ -1,0 +1,9 @@
+namespace PelbeTor.Studio.Core;
+
+public sealed record StudioCatalog(
+    int Schema,
+    string Channel,
+    long Sequence,
+    DateTimeOffset IssuedUtc,
+    DateTimeOffset ExpiresUtc,
+    MsiRelease[] Releases);
