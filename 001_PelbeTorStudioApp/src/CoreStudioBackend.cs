@@ -45,8 +45,8 @@ public sealed class CoreStudioBackend : IStudioBackend
         {
             // Drops the "+metadata" suffix, so "1.4.2+abc" becomes "1.4.2"; falls back to the
             // three-part assembly version.
-            installedVersion = typeof(StudioApplication).Assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion.Split('+')[0]
-                ?? typeof(StudioApplication).Assembly.GetName().Version?.ToString(3);
+            installedVersion = typeof(CoreStudioBackend).Assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion.Split('+')[0]
+                ?? typeof(CoreStudioBackend).Assembly.GetName().Version?.ToString(3);
             directory = AppContext.BaseDirectory;
             kind = StudioInstallationKind.Portable;
         }

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Net.Http;
 using System.Linq;
 using System.Reflection;
@@ -20,10 +21,10 @@ public static class StudioBackendFactory
         // allowing repository and network-share distributions.
         return new CoreStudioBackend(new StudioManager(
             AppContext.BaseDirectory,
-            installerGateway: null,
-            catalogHandler: null,
-            downloadHandler: null,
-            suiteRoots: FindSuiteRoots(AppContext.BaseDirectory).ToArray())
+            installer: null,
+            feedTransport: null,
+            downloadTransport: null,
+            portableSearchRoots: FindSuiteRoots(AppContext.BaseDirectory).ToArray())
         {
             RunningApplicationVersion = RunningApplicationVersion
         });

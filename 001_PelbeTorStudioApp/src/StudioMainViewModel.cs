@@ -49,15 +49,15 @@ public sealed class StudioMainViewModel : INotifyPropertyChanged
     public bool IsBusy => busy;
     /// <summary>
     /// Cancelling is offered only while a token exists and has not been cancelled yet. It is hidden
-    /// during Installing and Uninstalling, when Windows Installer is working and stopping partway
+    /// during Installing and Removing, when Windows Installer is working and stopping partway
     /// is not offered.
     /// </summary>
-    public bool CanCancel => busy && operation is not null && !operation.IsCancellationRequested && stage is not (StudioOperationStage.Installing or StudioOperationStage.Uninstalling);
+    public bool CanCancel => busy && operation is not null && !operation.IsCancellationRequested && stage is not (StudioOperationStage.Installing or StudioOperationStage.Removing);
     /// <summary>
-    /// Operator precedence makes this read as (busy &amp;&amp; stage is Installing) or stage is
-    /// Uninstalling. The Uninstalling arm does not depend on busy.
+    /// The or belongs to the pattern, so this reads as busy &amp;&amp; (stage is Installing or
+    /// Removing).
     /// </summary>
-    public bool IsInstallerRunning => busy && stage is StudioOperationStage.Installing or StudioOperationStage.Uninstalling; public bool IsIdle => !busy; public bool HasProducts => VisibleProducts.Count > 0; public bool NoProducts => !busy && VisibleProducts.Count == 0; public bool IsInitialLoading => busy && products.Count == 0;
+    public bool IsInstallerRunning => busy && stage is StudioOperationStage.Installing or StudioOperationStage.Removing; public bool IsIdle => !busy; public bool HasProducts => VisibleProducts.Count > 0; public bool NoProducts => !busy && VisibleProducts.Count == 0; public bool IsInitialLoading => busy && products.Count == 0;
     public bool HasStatus => Status.Length > 0; public string Status => Tr(statusEs, statusEn); public bool StatusError => statusError; public int LocalCount => products.Count(p => p.IsInstalled); public int UpdateCount => products.Count(p => p.HasUpdate); public int AvailableCount => products.Count(p => !p.IsInstalled && p.Snapshot.CanInstall); public int ProductCount => products.Count;
     private bool CatalogAllowsMutations => catalog is not null && catalog.Trust != StudioCatalogTrust.Rejected;
     public bool CanUpdateAll => !busy && CatalogAllowsMutations && products.Any(p => p.HasUpdate && p.Snapshot.CanUpdate);
@@ -93,7 +93,7 @@ public sealed class StudioMainViewModel : INotifyPropertyChanged
     /// Uninstall stay allowed. Open runs without confirmation. Every other action stops here when
     /// ConfirmAsync is unset or returns false.
     /// </summary>
-    public async Task RunProductAsync(StudioProductViewModel product, StudioAction action) { if (busy || !products.Contains(product) || !Allowed(product.Snapshot, action) || (!CatalogAllowsMutations && action is StudioAction.Install or StudioAction.Update)) return; if (action != StudioAction.Open && !await ConfirmOperationAsync(product, action)) return; BeginBusy(action == StudioAction.Uninstall ? StudioOperationStage.Uninstalling : StudioOperationStage.Resolving); try { await ExecuteProductCoreAsync(product, action); } finally { EndBusy(); } }
+    public async Task RunProductAsync(StudioProductViewModel product, StudioAction action) { if (busy || !products.Contains(product) || !Allowed(product.Snapshot, action) || (!CatalogAllowsMutations && action is StudioAction.Install or StudioAction.Update)) return; if (action != StudioAction.Open && !await ConfirmOperationAsync(product, action)) return; BeginBusy(action == StudioAction.Uninstall ? StudioOperationStage.Removing : StudioOperationStage.Checking); try { await ExecuteProductCoreAsync(product, action); } finally { EndBusy(); } }
     /// <summary>
     /// The candidate list is taken once before confirming, then each product is looked up again by
     /// Id. That is needed because ApplyCatalog may have replaced instances after the previous

@@ -353,4 +353,4 @@ public enum StudioOperationStage
     Cancelled,
     Failed
 }
-public enum StudioProductState { Unknown, Available, Installed, UpdateAvailable, Unavailable, Blocked }
+public enum StudioProductState { Unknown, Available, Installed, UpdateAvailable, Unavailable, Blocked, Announced }
