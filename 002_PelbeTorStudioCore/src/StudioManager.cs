@@ -214,7 +214,7 @@ public sealed class StudioManager : IDisposable
             Bundled();
             CatalogTrust? trust;
             try { trust = Trust(); }
-            catch (Exception ex) when (ex is IOException or System.Security.Cryptography.CryptographicException or JsonException or ArgumentException or FormatException)
+            catch (Exception ex) when (ex is IOException or InvalidDataException or System.Security.Cryptography.CryptographicException or JsonException or ArgumentException or FormatException)
             {
                 remote = null;
                 trustState = "Rejected";
