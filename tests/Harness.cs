@@ -81,12 +81,18 @@ public sealed class Harness : IDisposable
         return envelope;
     }
 
-    /// <summary>Publishes the product at a version and installs it through the view model.</summary>
-    public async Task<StudioProductViewModel> Installed(string id, string version = "1.0.0")
+    /// <summary>Publishes the product at 1.0.0 and checks the catalog through the view model.</summary>
+    public async Task<StudioProductViewModel> Offered(string id)
     {
-        Publish(Package(id, version));
+        Publish(Package(id, "1.0.0"));
         await ViewModel.RefreshAsync();
-        await ViewModel.RunProductAsync(this[id], StudioAction.Install);
+        return this[id];
+    }
+
+    /// <summary>Offers the product and installs it through the view model.</summary>
+    public async Task<StudioProductViewModel> Installed(string id)
+    {
+        await ViewModel.RunProductAsync(await Offered(id), StudioAction.Install);
         Assert.True(this[id].IsInstalled, ViewModel.Status);
         return this[id];
     }

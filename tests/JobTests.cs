@@ -22,8 +22,7 @@ public class JobTests
     public async Task ChecksTheSignedFeed()
     {
         using var h = new Harness();
-        h.Publish(h.Package("prime", "1.0.0"));
-        await h.ViewModel.RefreshAsync();
+        await h.Offered("prime");
         Assert.Equal("CATÁLOGO FIRMADO VERIFICADO", h.ViewModel.CatalogState);
         Assert.Equal("pelbetor.example · RSA-PSS", h.ViewModel.CatalogSource);
         Assert.Equal(StudioAction.Install, h["prime"].PrimaryAction);
@@ -57,9 +56,7 @@ public class JobTests
     public async Task InstallsAProduct()
     {
         using var h = new Harness();
-        h.Publish(h.Package("prime", "1.0.0"));
-        await h.ViewModel.RefreshAsync();
-        var prime = h["prime"];
+        var prime = await h.Offered("prime");
         var labels = new List<string>();
         prime.PropertyChanged += (_, _) => labels.Add(prime.ProgressLabel);
 
@@ -134,9 +131,7 @@ public class JobTests
     public async Task CancelsARunningDownload()
     {
         using var h = new Harness();
-        h.Publish(h.Package("prime", "1.0.0"));
-        await h.ViewModel.RefreshAsync();
-        var prime = h["prime"];
+        var prime = await h.Offered("prime");
         prime.PropertyChanged += (_, _) =>
         {
             if (prime.ProgressLabel.StartsWith("Descargando") && h.ViewModel.CanCancel) h.ViewModel.CancelCommand.Execute(null);
@@ -154,8 +149,7 @@ public class JobTests
     public async Task BrowsesWithFilterSearchSortLayoutAndLanguage()
     {
         using var h = new Harness();
-        h.Publish(h.Package("prime", "1.0.0"));
-        await h.ViewModel.RefreshAsync();
+        await h.Offered("prime");
         var vm = h.ViewModel;
 
         vm.Filter = StudioFilter.Local;

@@ -74,10 +74,9 @@ public class ViewModelRulesTests
 
         // A refused confirmation starts nothing.
         h.Trust(Harness.Feed);
-        h.Publish(h.Package("prime", "1.0.0"));
-        await h.ViewModel.RefreshAsync();
+        var prime = await h.Offered("prime");
         h.ViewModel.ConfirmAsync = _ => Task.FromResult(false);
-        await h.ViewModel.RunProductAsync(h["prime"], StudioAction.Install);
+        await h.ViewModel.RunProductAsync(prime, StudioAction.Install);
         Assert.Empty(h.Journals("*.json"));
     }
 }
