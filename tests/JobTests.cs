@@ -37,13 +37,15 @@ public class JobTests
         using var h = new Harness();
         var release = h.Package("prime", "1.0.0");
         var catalogFile = Path.Combine(h.Root, "catalog.json");
-        File.WriteAllBytes(catalogFile, h.Publish(release));
+        // Signed with the trusted key but not served: the feed answers 404.
+        File.WriteAllBytes(catalogFile, h.Envelope(Harness.Catalog(++h.Sequence, release)));
         var msi = Path.Combine(h.Root, "Prime.msi");
         File.Move(Path.Combine(h.Server, "downloads", "prime-1.0.0.msi"), msi);
 
         await h.ViewModel.ImportCatalogAsync(catalogFile);
         Assert.False(h.ViewModel.StatusError, h.ViewModel.Status);
-        Assert.Equal("CATÁLOGO FIRMADO VERIFICADO", h.ViewModel.CatalogState);
+        Assert.Equal("SIN CONEXIÓN", h.ViewModel.CatalogState);
+        Assert.Equal("DISPONIBLE PARA INSTALAR", h["prime"].StateText);
         await h.ViewModel.ImportCatalogAsync(msi);
         Assert.False(h.ViewModel.StatusError, h.ViewModel.Status);
 

@@ -264,7 +264,7 @@ public sealed class StudioManager : IDisposable
                 }
                 catch (Exception ex) when (ex is HttpRequestException or IOException or TaskCanceledException)
                 {
-                    remote = null;
+                    if (remote?.Origin != CatalogOrigin.SignedLocal) remote = null;
                     trustState = "Offline";
                     messageEs = "Canal online no disponible; no se reutiliza una respuesta como si estuviera actualizada. " + ex.Message;
                     messageEn = "Online channel unavailable; no old response is presented as current. " + ex.Message;
