@@ -16,7 +16,7 @@ public class CatalogRulesTests
         Assert.Equal("Rejected", snapshot.Trust);
         Assert.Contains("signature does not match", snapshot.MessageEn);
 
-        var accepted = h.Serve(Harness.Feed, h.Envelope(Harness.Catalog(21)));
+        h.Serve(Harness.Feed, h.Envelope(Harness.Catalog(21)));
         Assert.Equal("Verified", (await h.Manager.RefreshAsync()).Trust);
         // The same bytes at the same sequence are accepted again.
         Assert.Equal("Verified", (await h.Manager.RefreshAsync()).Trust);
