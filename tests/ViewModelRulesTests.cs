@@ -54,6 +54,8 @@ public class ViewModelRulesTests
         Assert.Equal("#B23940", card.ProgressColor);
         card.StartOperation();
         Assert.Equal(("Preparing", "#B66A00"), (card.ProgressLabel, card.ProgressColor));
+        card.EndOperation();
+        Assert.Equal("Operation completed", card.ProgressLabel);
     }
 
     [Fact]

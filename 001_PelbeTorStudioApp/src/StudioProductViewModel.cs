@@ -286,7 +286,7 @@ public sealed class StudioProductViewModel : INotifyPropertyChanged
                 language,
                 "Cancelada; se volverá a comprobar el estado",
                 "Cancelled; status will be checked again");
-        else if (operationText.Length == 0)
+        else if (lastProgress is null)
             operationText = StudioStrings.Text(
                 language, "Operación terminada", "Operation completed");
         NotifyAll();
