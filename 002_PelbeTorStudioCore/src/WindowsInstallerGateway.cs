@@ -39,7 +39,7 @@ public sealed class WindowsInstallerGateway : IInstallerGateway
                 var expectedExecutable = Path.Combine(expectedDirectory, product.ExecutableName!);
                 // A missing Executable value is allowed, but if present it must point at the
                 // expected executable.
-                if (registeredExecutable is not null && !Path.GetFullPath(registeredExecutable).Equals(expectedExecutable, StringComparison.OrdinalIgnoreCase)) continue;
+                if (!string.IsNullOrEmpty(registeredExecutable) && !Path.GetFullPath(registeredExecutable).Equals(expectedExecutable, StringComparison.OrdinalIgnoreCase)) continue;
                 PackageSafety.RejectLinks(expectedExecutable);
                 if (!File.Exists(expectedExecutable)) continue;
                 // Only state 5 (installed) passes, and the cached version, product name, install
