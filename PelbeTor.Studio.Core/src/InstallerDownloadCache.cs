@@ -14,7 +14,7 @@ public sealed class InstallerDownloadCache(string cacheRoot, HttpMessageHandler?
         CatalogSecurity.ParseVersion(release.Version);
         // Size must be 1 byte to 4 GiB and the hash exactly 64 hex characters, since both feed the
         // cache file name and later checks.
-        if (release.Bytes is < 1 or > 4L * 1024 * 1024 * 1024 || release.Sha256.Length != 64 ||
+        if (release.Bytes is < 1 or > CatalogSecurity.MaxPackageBytes || release.Sha256.Length != 64 ||
             !release.Sha256.All(Uri.IsHexDigit))
             throw new InvalidDataException("Invalid download contract.");
 

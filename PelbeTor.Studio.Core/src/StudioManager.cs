@@ -239,13 +239,13 @@ public sealed class StudioManager : IDisposable
                     CatalogSecurity.ValidateResponse(response);
                     // The declared length is checked first, but the loop below enforces the limit
                     // too, since the header can be absent or untrue.
-                    if (response.Content.Headers.ContentLength > 256 * 1024) throw new InvalidDataException("Catalog exceeds size limit.");
+                    if (response.Content.Headers.ContentLength > CatalogSecurity.MaxEnvelopeBytes) throw new InvalidDataException("Catalog exceeds size limit.");
                     using var input = await response.Content.ReadAsStreamAsync(ct);
                     using var bytes = new MemoryStream();
                     var buffer = new byte[8192]; int read;
                     while ((read = await input.ReadAsync(buffer.AsMemory(0, buffer.Length), ct)) > 0)
                     {
-                        if (bytes.Length + read > 256 * 1024) throw new InvalidDataException("Catalog exceeds size limit.");
+                        if (bytes.Length + read > CatalogSecurity.MaxEnvelopeBytes) throw new InvalidDataException("Catalog exceeds size limit.");
                         bytes.Write(buffer, 0, read);
                     }
                     remote = AcceptEnvelope(bytes.ToArray(), trust, false);
@@ -422,7 +422,7 @@ public sealed class StudioManager : IDisposable
             {
                 var fileLength = new FileInfo(path).Length;
                 // Zero-byte files and files over 4 GiB are refused before hashing.
-                if (fileLength <= 0 || fileLength > 4L * 1024 * 1024 * 1024) throw new InvalidDataException("Installer exceeds the supported size limit.");
+                if (fileLength <= 0 || fileLength > CatalogSecurity.MaxPackageBytes) throw new InvalidDataException("Installer exceeds the supported size limit.");
                 var hash = await Task.Run(() => PackageSafety.Sha256(path), ct);
                 // The file hash picks the release, so the .msi name plays no part; two offered
                 // releases with the same hash make SingleOrDefault throw.
@@ -438,11 +438,11 @@ public sealed class StudioManager : IDisposable
                 StoreJson(Path.Combine(stateRoot, "local-msi-paths.json"), map);
                 return;
             }
-            if (new FileInfo(path).Length > 256 * 1024) throw new InvalidDataException("Catalog exceeds size limit.");
+            if (new FileInfo(path).Length > CatalogSecurity.MaxEnvelopeBytes) throw new InvalidDataException("Catalog exceeds size limit.");
             // The trust key must already be configured; an imported catalog is checked against it
             // and never supplies one.
             var trust = Trust() ?? throw new InvalidDataException("Configure an independently trusted PUBLIC publisher key before importing a signed catalog. A catalog cannot supply its own trust key.");
-            remote = AcceptEnvelope(PackageSafety.ReadSmallFile(path, 256 * 1024), trust, true);
+            remote = AcceptEnvelope(PackageSafety.ReadSmallFile(path, CatalogSecurity.MaxEnvelopeBytes), trust, true);
             remoteFeedUrl = trust.FeedUrl;
             trustState = "Verified";
             messageEs = "Catálogo firmado importado y verificado; no cambia la clave de confianza.";
