@@ -37,7 +37,7 @@ public sealed class StudioMainViewModel : INotifyPropertyChanged
     /// Any value other than "en" falls back to "es". Setting the current value again returns early
     /// and fires no notifications.
     /// </summary>
-    public string Language { get => language; set { var value2 = value == "en" ? "en" : "es"; if (language == value2) return; language = value2; foreach (var p in products) p.SetLanguage(language); RebuildVisible(); NotifyAll(); } }
+    public string Language { get => language; set { var normalized = value == "en" ? "en" : "es"; if (language == normalized) return; language = normalized; foreach (var p in products) p.SetLanguage(language); RebuildVisible(); NotifyAll(); } }
     /// <summary>
     /// Null is stored as an empty string, so Contains in RebuildVisible never receives null.
     /// </summary>

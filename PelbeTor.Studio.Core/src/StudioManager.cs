@@ -71,7 +71,7 @@ public sealed class StudioManager : IDisposable
     }
 
     private const string ChannelRoot = "https://pelbetor.example/updates/studio/";
-    private const string TeachingChannel = "https://pelbetor.example/updates/studio/stable-v4.json";
+    private const string CurrentChannel = "https://pelbetor.example/updates/studio/stable-v4.json";
 
     private static CatalogTrust ReadTrust(string path)
     {
@@ -99,7 +99,7 @@ public sealed class StudioManager : IDisposable
         if (PreviousChannels.Contains(saved.FeedUrl, StringComparer.Ordinal) && File.Exists(packagePath))
         {
             var package = ReadTrust(packagePath);
-            if (package.FeedUrl == TeachingChannel &&
+            if (package.FeedUrl == CurrentChannel &&
                 CatalogSecurity.KeyFingerprint(package.PublicKeyPem) == CatalogSecurity.KeyFingerprint(saved.PublicKeyPem))
                 return package;
         }
@@ -129,7 +129,7 @@ public sealed class StudioManager : IDisposable
         var cursor = SavedCursor(trust);
         var verified = CatalogSecurity.VerifyEnvelope(envelope, trust, cursor, DateTimeOffset.UtcNow);
         // Channels other than v4 rely only on the envelope check against their own cursor.
-        if (trust.FeedUrl != TeachingChannel) return verified;
+        if (trust.FeedUrl != CurrentChannel) return verified;
         // The v4 channel must start at sequence 19 or later, so its first catalog cannot sit below
         // the numbering the earlier channels reached.
         if (verified.Catalog.Sequence < 19) throw new InvalidDataException("v4 requires sequence 19 or later.");
