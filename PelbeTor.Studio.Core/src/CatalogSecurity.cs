@@ -50,7 +50,7 @@ public static class CatalogSecurity
         // Duplicate properties are checked on a raw document first because the serializer keeps
         // the last duplicate silently, which would let a signed payload be read two ways.
         using var doc=System.Text.Json.JsonDocument.Parse(json,new System.Text.Json.JsonDocumentOptions{MaxDepth=24});
-        Reject<T>(doc.RootElement);var result=System.Text.Json.JsonSerializer.Deserialize<T>(json,Json)??throw new InvalidDataException("Empty catalog.");return result;
+        Reject<T>(doc.RootElement);return System.Text.Json.JsonSerializer.Deserialize<T>(json,Json)??throw new InvalidDataException("Empty catalog.");
     }
     internal static void Reject<T>(System.Text.Json.JsonElement element)
     {

@@ -355,7 +355,7 @@ public sealed class StudioManager : IDisposable
                 // product version, dropping any "+metadata" suffix.
                 var candidate = Directory.EnumerateDirectories(root, prefix + "*", SearchOption.TopDirectoryOnly)
                     .Take(64).Select(dir => new { dir, exe = Path.Combine(dir, product.ExecutableName!) })
-                    .Where(x => File.Exists(x.exe)).Select(x => { PackageSafety.RejectLinks(x.exe); var file = FileVersionInfo.GetVersionInfo(x.exe); var version = file.ProductVersion?.Split('+')[0]; return new { x.dir, x.exe, version }; })
+                    .Where(x => File.Exists(x.exe)).Select(x => { PackageSafety.RejectLinks(x.exe); var version = FileVersionInfo.GetVersionInfo(x.exe).ProductVersion?.Split('+')[0]; return new { x.dir, x.exe, version }; })
                     .Where(x => x.version is not null && Version.TryParse(x.version, out _))
                     .OrderByDescending(x => Version.Parse(x.version!)).FirstOrDefault();
                 // The first root with a match wins; later roots are not searched for that product.
@@ -486,7 +486,7 @@ public sealed class StudioManager : IDisposable
                 if (action == ManagedAction.Uninstall)
                 {
                     if (local?.Kind != InstallationKind.Msi) throw new StudioOperationException("Only a confirmed managed MSI can be uninstalled. Portable folders are never removed.");
-                    progress?.Report(new($"removing", null, null, null, "Use the Windows Installer Cancel button if rollback is required."));
+                    progress?.Report(new("removing", null, null, null, "Use the Windows Installer Cancel button if rollback is required."));
                     var result = await gateway.UninstallAsync(local, log, ct);
                     StoreJson(journal + ".result.json", new { ProductId = id, Action = action.ToString(), Result = result, CompletedUtc = DateTimeOffset.UtcNow });
                     if (result.Cancelled) throw new OperationCanceledException("Windows Installer cancelled the operation.");
